@@ -621,7 +621,7 @@ public class ArchiveViewForm : Form
                 // Fields after the second are joined back with tabs, so data that itself contains
                 // tabs stays whole. For example, "\tPath\tREG_SZ\ta\tb" gives the data "a\tb".
                 var decodedData = p.Length > 2
-                    ? string.Join("\t", p[2..])
+                    ? string.Join("\t", p.Skip(2))
                     : string.Empty;
 
                 _regData[currentKey].Add((name, typ, decodedData));

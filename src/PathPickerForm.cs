@@ -252,7 +252,6 @@ public class PathPickerForm : Form
         using var dlg = new FolderBrowserDialog
         {
             Description = "Select the root Portability folder",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false,
             SelectedPath = Directory.Exists(PathValue) ? PathValue : string.Empty
         };
