@@ -601,7 +601,7 @@ public class RollbackForm : Form
             CopyDirectory(dir, Path.Combine(destination, Path.GetFileName(dir)));
     }
 
-    private static string FormatTimestamp(string ts)
+    internal static string FormatTimestamp(string ts)
     {
         // Only the first 14 characters are parsed, so any suffix after the stamp is dropped from
         // the display; names that are shorter or not in yyyyMMddHHmmss form are shown raw.
