@@ -177,8 +177,8 @@ namespace PortabilityMGT
             // The handler awaits the batch, so the window keeps repainting and logging while
             // deletions run on another thread.
             _btnDelete.Click += async (_, _) => await DeleteSelectedAsync();
-            // Back closes the form with Abort as its dialog result rather than Cancel or OK.
-            _btnBack.Click += (_, _) => { DialogResult = DialogResult.Abort; Close(); };
+            // Back closes the form with Retry, which Program reads as going back to the browser.
+            _btnBack.Click += (_, _) => { DialogResult = DialogResult.Retry; Close(); };
 
             _btnPanel.Controls.AddRange(new Control[] { _btnSelectAll, _btnDeselectAll, _btnDelete, _btnTheme, _btnBack });
             _btnSelectAll.Location = new System.Drawing.Point(5, 7);

@@ -13,7 +13,11 @@ namespace PortabilityMGT;
 internal static class Program
 {
     /// <summary>True when running as PortabilityMGT-Tech.</summary>
+#if PLAIN_EDITION
+    public const bool TechnicianMode = false;
+#else
     public const bool TechnicianMode = true;
+#endif
 
     /// <summary>
     /// Extracted once from the running executable; null on failure, and forms only set their icon
@@ -40,21 +44,33 @@ internal static class Program
         // Loaded before any form is built, so the first constructor already reads the saved theme.
         ThemeManager.Load();
 
-        // Step 1 — profile picker
+        // Step 1 — profile picker, or the root path picker in the plain edition
         string currentRoot;
         string? techLabel = null;
         bool profileMode = false;
-        using (var profilePicker = new TechProfilePickerForm())
+        if (TechnicianMode)
         {
-            if (profilePicker.ShowDialog() != DialogResult.OK || string.IsNullOrEmpty(profilePicker.SelectedPath))
+            using (var profilePicker = new TechProfilePickerForm())
+            {
+                if (profilePicker.ShowDialog() != DialogResult.OK || string.IsNullOrEmpty(profilePicker.SelectedPath))
+                    return;
+                currentRoot = profilePicker.SelectedPath;
+                // A non-empty Username means profile mode, and the label then joins environment and
+                // username.
+                profileMode = profilePicker.Username.Length > 0;
+                techLabel = profileMode
+                    ? $"{profilePicker.EnvironmentName} — {profilePicker.Username}"
+                    : profilePicker.EnvironmentName;
+            }
+        }
+        else
+        {
+            // Plain edition: the technician browses to any root folder, with no label and profile
+            // mode off.
+            using var pathPicker = new PathPickerForm();
+            if (pathPicker.ShowDialog() != DialogResult.OK || string.IsNullOrEmpty(pathPicker.SelectedPath))
                 return;
-            currentRoot = profilePicker.SelectedPath;
-            // A non-empty Username means profile mode, and the label then joins environment and
-            // username.
-            profileMode = profilePicker.Username.Length > 0;
-            techLabel = profileMode
-                ? $"{profilePicker.EnvironmentName} — {profilePicker.Username}"
-                : profilePicker.EnvironmentName;
+            currentRoot = pathPicker.SelectedPath;
         }
 
         // Step 2 outer loop — returns here while the delete form asks to go back
