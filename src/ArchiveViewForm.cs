@@ -611,7 +611,9 @@ public class ArchiveViewForm : Form
             {
                 // Indented line = a value belonging to the most recent key
                 if (currentKey is null) continue;
-                var p = rawLine.TrimStart('\t').Split('\t');
+                // Only the one indent tab is dropped, so the empty name of a default value stays
+                // the first field.
+                var p = rawLine.Substring(1).Split('\t');
 
                 if (!_regData.ContainsKey(currentKey))
                     _regData[currentKey] = new List<(string, string, string)>();

@@ -138,7 +138,7 @@ namespace PortabilityMGT
             });
             // The absolute path lives in this hidden column so deletion never has to rebuild it
             // from the displayed relative text.
-            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "FullPath", Width = 0, ReadOnly = true, Visible = false });
+            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "FullPath", ReadOnly = true, Visible = false });
 
             // Log panel
             _rtbLog = new RichTextBox
