@@ -58,8 +58,11 @@ public class ReportTests
     }
 
     [Fact]
-    public void Summary_report_of_one_users_profile_is_that_profile_alone()
+    public void Summary_report_of_one_users_profile_is_that_profile_alone_and_of_an_empty_root_is_empty()
     {
+        using (var empty = Summary(Ui.TempDir()))
+            Assert.StartsWith("  0 profile(s)", Ui.Get<Label>(empty, "_lblTotal").Text);
+
         var user = Ui.TempDir();
         Sized(user, "Office/a.lou", 10);
         Sized(user, "retention/manual-copy/a.lou", 10);

@@ -9,8 +9,8 @@ using System.Windows.Forms;
 namespace PortabilityMGT.Tests;
 
 /// <summary>
-/// Runs before any test: settings go to a fresh config folder, and awaits inside form code resume
-/// on the thread pool instead of waiting for a message loop.
+/// Runs before any test: settings go to a fresh config folder, and no form installs a
+/// synchronization context of its own (Ui.Show installs one that Ui.Until pumps).
 /// </summary>
 public sealed class Isolated
 {
@@ -18,7 +18,6 @@ public sealed class Isolated
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Ui.TempDir());
         WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(null);
     }
 }
 
@@ -73,9 +72,13 @@ static class Ui
         }
     }
 
-    /// <summary>Shows the form and pumps messages until it is loaded and idle.</summary>
+    /// <summary>
+    /// Shows the form with awaits in its code resuming on this thread, and pumps messages until it
+    /// is ready and idle.
+    /// </summary>
     public static T Show<T>(T form, Func<T, bool>? ready = null) where T : Form
     {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         form.Show();
         Until(() => ready?.Invoke(form) ?? true);
         for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(5); }
