@@ -4,11 +4,16 @@ namespace PortabilityMGT.Tests;
 
 public class ReportTests
 {
-    static string Sized(string root, string path, int bytes)
+    /// <summary>A new root holding files of the given sizes.</summary>
+    static string Sized(params (string Path, int Bytes)[] files)
     {
-        var full = Path.Combine(root, path);
-        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-        File.WriteAllBytes(full, new byte[bytes]);
+        var root = Ui.TempDir();
+        foreach (var (path, bytes) in files)
+        {
+            var full = Path.Combine(root, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+            File.WriteAllBytes(full, new byte[bytes]);
+        }
         return root;
     }
 
@@ -18,11 +23,7 @@ public class ReportTests
     [Fact]
     public void Size_breakdown_lists_folders_then_files_by_size_with_Retention_apart_and_totals()
     {
-        var root = Ui.TempDir();
-        Sized(root, "small/a.bin", 100);
-        Sized(root, "big/deep/b.bin", 3000);
-        Sized(root, "f.txt", 1000);
-        Sized(root, "Retention/2026/x.lou", 500);
+        var root = Sized(("small/a.bin", 100), ("big/deep/b.bin", 3000), ("f.txt", 1000), ("Retention/2026/x.lou", 500));
         using var form = Ui.Show(new SizeBreakdownForm(root), f => Ui.Get<Label>(f, "_lblTotal").Text.Length > 0);
 
         var rows = Rows(Ui.Get<DataGridView>(form, "_grid"));
@@ -39,13 +40,8 @@ public class ReportTests
     [Fact]
     public void Summary_report_gives_one_row_per_profile_with_archives_sizes_versions_and_totals()
     {
-        var root = Ui.TempDir();
-        Sized(root, "alice/Teams.7z", 1000);
-        Sized(root, "alice/Office/a.LOU", 500);
-        Sized(root, "alice/Chrome.louzip", 24);
-        Sized(root, "alice/notes.txt", 524);
-        Sized(root, "alice/Retention/20260101120000/Teams.7z", 900);
-        Sized(root, "alice/Retention/20260301093000/Teams.7z", 2000);
+        var root = Sized(("alice/Teams.7z", 1000), ("alice/Office/a.LOU", 500), ("alice/Chrome.louzip", 24), ("alice/notes.txt", 524),
+                         ("alice/Retention/20260101120000/Teams.7z", 900), ("alice/Retention/20260301093000/Teams.7z", 2000));
         Directory.CreateDirectory(Path.Combine(root, "bob"));
         using var form = Summary(root);
 
@@ -63,9 +59,7 @@ public class ReportTests
         using (var empty = Summary(Ui.TempDir()))
             Assert.StartsWith("  0 profile(s)", Ui.Get<Label>(empty, "_lblTotal").Text);
 
-        var user = Ui.TempDir();
-        Sized(user, "Office/a.lou", 10);
-        Sized(user, "retention/manual-copy/a.lou", 10);
+        var user = Sized(("Office/a.lou", 10), ("retention/manual-copy/a.lou", 10));
         using var form = Summary(user);
 
         Assert.Equal(new[] { new[] { Path.GetFileName(user), "1", "10 B", "10 B", "1", "manual-copy" } },
