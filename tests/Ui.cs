@@ -35,7 +35,7 @@ static class Ui
         return dir;
     }
 
-    /// <summary>Creates the files (content = their own name) and folders (ending in /) under root.</summary>
+    /// <summary>Creates the files (content = their own name) and folders (ending in /) under a new root, and returns it.</summary>
     public static string Tree(params string[] paths)
     {
         var root = TempDir();
