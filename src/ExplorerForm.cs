@@ -34,7 +34,7 @@ namespace PortabilityMGT
         /// not. Archive rows get their own colour and open in ArchiveViewForm instead of through
         /// the shell.
         /// </summary>
-        private static bool IsArchive(string name) => ArchiveExts.Contains(Path.GetExtension(name));
+        internal static bool IsArchive(string name) => ArchiveExts.Contains(Path.GetExtension(name));
 
         /// <summary>
         /// Boundary for all navigation: IsWithinRoot refuses any path outside it, and Up is

@@ -11,11 +11,6 @@ namespace PortabilityMGT
 {
     public class SummaryReportForm : Form
     {
-        /// <summary>
-        /// Extensions counted as archives, the same ones the browser opens in ArchiveViewForm.
-        /// </summary>
-        static readonly HashSet<string> ArchiveExts = new(StringComparer.OrdinalIgnoreCase) { ".7z", ".louzip", ".lou" };
-
         readonly string _rootPath;
 
         Label        _lblTitle;
@@ -188,7 +183,7 @@ namespace PortabilityMGT
 
             return new ProfileRow(
                 Path.GetFileName(profile.TrimEnd('\\', '/')),
-                active.Count(f => ArchiveExts.Contains(Path.GetExtension(f))),
+                active.Count(ExplorerForm.IsArchive),
                 active.Sum(FileSize),
                 retentionBytes,
                 snapshots.Length,
