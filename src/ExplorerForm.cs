@@ -548,9 +548,10 @@ namespace PortabilityMGT
 
             _currentPath = path;
             _addressBar.Text = path;
-            // Any navigation ends search mode, which is why ClearSearch, Refresh and deletion all
-            // return to a plain folder listing.
+            // Any navigation ends search mode and cancels a running search, which is why
+            // ClearSearch, Refresh and deletion all return to a plain folder listing.
             _inSearchMode = false;
+            _searchCts?.Cancel();
             _list.Columns[4].Width = 0;
             _btnClearSearch.Visible = false;
             _searchStatusLabel.Text = string.Empty;
@@ -737,7 +738,8 @@ namespace PortabilityMGT
         private bool _inSearchMode;
         /// <summary>
         /// Replaced on each search. Cancelling the previous source makes that search's results be
-        /// dropped when they arrive. ClearSearch and a root change cancel it too.
+        /// dropped when they arrive. Any navigation, and so ClearSearch and a root change, cancels
+        /// it too.
         /// </summary>
         private CancellationTokenSource? _searchCts;
 

@@ -72,6 +72,14 @@ public class ExplorerTests
         Ui.Call(f, "ClearSearch");
         Ui.Until(() => Rows(f).Length == 4 && Rows(f).Contains("carl"));
         Assert.Equal(0, List(f).Columns[4].Width);
+
+        // A folder opened while a deep search runs stays listed when the search ends.
+        System.Diagnostics.Process.Start("sh", $"-c \"seq -f '{root}/carl/d%g' 3000 | xargs mkdir\"")!.WaitForExit();
+        Ui.Get<TextBox>(f, "_searchBox").Text = "al";
+        var search = Ui.Start(f, "DoSearchAsync");
+        Ui.Call(f, "NavigateToAsync", Path.Combine(root, "bob"), true);
+        Ui.Until(() => search.IsCompleted);
+        Assert.Equal(new[] { "deep", "alpha.txt" }, Rows(f));
     }
 
     [Fact]

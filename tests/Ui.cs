@@ -9,8 +9,9 @@ using System.Windows.Forms;
 namespace PortabilityMGT.Tests;
 
 /// <summary>
-/// Runs before any test: settings go to a fresh config folder, and no form installs a
-/// synchronization context of its own (Ui.Show installs one that Ui.Until pumps).
+/// Runs before any test: settings go to a fresh config folder, no form installs a
+/// synchronization context of its own (Ui.Show installs one that Ui.Until pumps), and the thread
+/// pool has idle workers, so that two background jobs of a form run side by side as on a desktop.
 /// </summary>
 public sealed class Isolated
 {
@@ -18,6 +19,7 @@ public sealed class Isolated
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Ui.TempDir());
         WindowsFormsSynchronizationContext.AutoInstall = false;
+        ThreadPool.SetMinThreads(8, 8);
     }
 }
 
@@ -56,6 +58,9 @@ static class Ui
         if (result is Task task) Until(() => task.IsCompleted);
         return result;
     }
+
+    /// <summary>Starts an async method without waiting for it.</summary>
+    public static Task Start(object target, string method, params object?[] args) => (Task)target.GetType().GetMethod(method, Any)!.Invoke(target, args)!;
 
     public static T Get<T>(object target, string field) => (T)target.GetType().GetField(field, Any)!.GetValue(target)!;
 
