@@ -28,10 +28,13 @@ namespace PortabilityMGT
                 {
                     // For folders, /R and /S /D extend each step to everything beneath the item,
                     // and the grant uses (OI)(CI) so it is inherited by contained files and
-                    // subfolders before the recursive delete runs.
+                    // subfolders before the recursive delete runs. attrib clears the folder itself,
+                    // then with \* everything inside it; /S alone would look for the folder's name
+                    // under its parent.
                     RunCmd("takeown.exe", $"/F \"{itemPath}\" /A /R /D Y");
                     RunCmd("icacls.exe", $"\"{itemPath}\" /grant \"{CurrentAdmin}:(OI)(CI)F\" /t /c /q");
-                    RunCmd("attrib.exe", $"-R \"{itemPath}\" /S /D");
+                    RunCmd("attrib.exe", $"-R \"{itemPath}\"");
+                    RunCmd("attrib.exe", $"-R \"{itemPath}\\*\" /S /D");
                     System.IO.Directory.Delete(itemPath, true);
                 }
                 else

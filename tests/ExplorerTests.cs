@@ -85,15 +85,19 @@ public class ExplorerTests
     [Fact]
     public void Delete_force_deletes_the_selected_file_and_folder_logs_them_and_reloads()
     {
-        var root = Ui.Tree("f.txt", "d/sub/g.txt", "keep.txt");
+        var root = Ui.Tree("f.txt", "d/sub/g.txt", "keep.txt", "old/d/");
+        // A read-only folder elsewhere with the deleted folder's name keeps its flag.
+        var namesake = Path.Combine(root, "old", "d");
+        File.SetAttributes(namesake, FileAttributes.ReadOnly);
         using var f = Open(root);
         Select(f, "f.txt", "d");
 
         Ui.Answer("Yes");
         Ui.Call(f, "DeleteSelectedAsync");
 
-        Assert.Equal(new[] { "keep.txt" }, Directory.GetFileSystemEntries(root).Select(Path.GetFileName));
-        Assert.Equal(new[] { "keep.txt" }, Rows(f));
+        Assert.Equal(new[] { "keep.txt", "old" }, Directory.GetFileSystemEntries(root).Select(Path.GetFileName).OrderBy(n => n));
+        Assert.Equal(new[] { "old", "keep.txt" }, Rows(f));
+        Assert.True(File.GetAttributes(namesake).HasFlag(FileAttributes.ReadOnly));
         var log = Ui.Get<RichTextBox>(f, "_rtbLog").Text;
         Assert.Contains("[SUCCESS] " + Path.Combine(root, "f.txt"), log);
         Assert.Contains("[SUCCESS] " + Path.Combine(root, "d"), log);
