@@ -50,6 +50,11 @@ public class RollbackForm : Form
     /// AfterCheck again; without it the cascade would re-enter itself and recurse.
     /// </summary>
     private bool _suppressCheckEvents;
+    /// <summary>
+    /// Set while RollbackAsync's worker restores parts: the Rollback button stays disabled and the
+    /// form stays open until it is done, so no second restore and no closed form's log cut it off.
+    /// </summary>
+    private bool _restoring;
 
     public RollbackForm(string settingsPath)
     {
@@ -64,6 +69,7 @@ public class RollbackForm : Form
         // event would keep referencing the closed form and keep restyling it.
         ThemeManager.ThemeChanged += OnThemeChanged;
         FormClosed += (_, _) => ThemeManager.ThemeChanged -= OnThemeChanged;
+        FormClosing += (_, e) => { if (_restoring) e.Cancel = true; };
     }
 
     private void OnThemeChanged(object? s, EventArgs e) => ApplyTheme();
@@ -460,7 +466,7 @@ public class RollbackForm : Form
     }
 
     private void UpdateRollbackButton()
-        => _btnRollback.Enabled = _lstVersions.SelectedItem is VersionItem;
+        => _btnRollback.Enabled = !_restoring && _lstVersions.SelectedItem is VersionItem;
 
     private async Task RollbackAsync()
     {
@@ -497,6 +503,7 @@ public class RollbackForm : Form
 
         _logPanel.Visible = true;
         _btnRollback.Enabled = false;
+        _restoring = true;
         _rtbLog.Clear();
         // The counters are updated inside Task.Run and read after the await, which resumes on the
         // UI thread.
@@ -527,6 +534,7 @@ public class RollbackForm : Form
             ? $"  Rollback complete. {ok} setting(s) restored to {version.Display}."
             : $"⚠  Rollback finished with errors: {ok} restored, {failed} failed. See log.";
         // Re-enabled whatever the outcome, so the same or another version can be restored again.
+        _restoring = false;
         _btnRollback.Enabled = true;
     }
 

@@ -46,7 +46,13 @@ public class RollbackTests
         Ui.Get<ListBox>(form, "_lstVersions").SelectedIndex = 1;
 
         Ui.Answer("Yes");
-        Ui.Call(form, "RollbackAsync");
+        var rollback = Ui.Start(form, "RollbackAsync");
+        // While it runs, another version can't be rolled back and the form stays open.
+        Ui.Get<ListBox>(form, "_lstVersions").SelectedIndex = 0;
+        Assert.False(Ui.Get<Button>(form, "_btnRollback").Enabled);
+        form.Close();
+        Assert.False(form.IsDisposed);
+        Ui.Until(() => rollback.IsCompleted);
 
         Assert.Equal(new[] { "old.ini" }, Directory.GetFiles(Path.Combine(settings, "Office")).Select(Path.GetFileName));
         Assert.Equal("old", File.ReadAllText(Path.Combine(settings, "Teams.7z")));
