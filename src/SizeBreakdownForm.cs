@@ -97,15 +97,18 @@ namespace PortabilityMGT
                 ColumnHeadersHeight = 28
             };
 
+            // Rows come in their order already, largest first in each section. A header click
+            // would sort the cells' text, so "900 B" would rank above "2.0 KB" and the separator
+            // and Retention rows would mix with the entries; no column sorts.
             _grid.Columns.Add(new DataGridViewTextBoxColumn
             {
                 Name = "Name", HeaderText = "Name", Width = 180,
-                SortMode = DataGridViewColumnSortMode.Automatic
+                SortMode = DataGridViewColumnSortMode.NotSortable
             });
             _grid.Columns.Add(new DataGridViewTextBoxColumn
             {
                 Name = "Size", HeaderText = "Size", Width = 100,
-                SortMode = DataGridViewColumnSortMode.Automatic,
+                SortMode = DataGridViewColumnSortMode.NotSortable,
                 DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleRight }
             });
             _grid.Columns.Add(new DataGridViewTextBoxColumn

@@ -26,7 +26,10 @@ public class ReportTests
         var root = Sized(("small/a.bin", 100), ("big/deep/b.bin", 3000), ("f.txt", 1000), ("Retention/2026/x.lou", 500));
         using var form = Ui.Show(new SizeBreakdownForm(root), f => Ui.Get<Label>(f, "_lblTotal").Text.Length > 0);
 
-        var rows = Rows(Ui.Get<DataGridView>(form, "_grid"));
+        // A click on the Size header keeps the rows in this order.
+        var grid = Ui.Get<DataGridView>(form, "_grid");
+        Ui.Call(grid, "OnColumnHeaderMouseClick", new DataGridViewCellMouseEventArgs(1, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));
+        var rows = Rows(grid);
         Assert.Equal(new[] { "big", "small", "── Files ──", "f.txt", "── Retention ──", "Retention" }, rows.Select(r => r[0]));
         Assert.Equal(new[] { "2.9 KB", "100 B", "", "1000 B", "", "500 B" }, rows.Select(r => r[1]));
         Assert.Equal(new string('█', 28), rows[0][2]);
