@@ -70,6 +70,10 @@ namespace PortabilityMGT
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Retention", HeaderText = "Retention", Width = 100, DefaultCellStyle = right });
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Versions",  HeaderText = "Versions",  Width = 80,  DefaultCellStyle = right });
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Latest",    HeaderText = "Latest version", Width = 170 });
+            // Counts and sizes are text in the cells, which a header click would sort as text
+            // ("900 B" above "2.0 KB"), so those columns don't sort.
+            foreach (var name in new[] { "Archives", "Active", "Retention", "Versions" })
+                _grid.Columns[name].SortMode = DataGridViewColumnSortMode.NotSortable;
 
             _lblTotal = new Label
             {

@@ -20,6 +20,12 @@ public class ReportTests
     static string[][] Rows(DataGridView grid) =>
         grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => c.Value?.ToString() ?? "").ToArray()).ToArray();
 
+    static DataGridView ClickHeader(DataGridView grid, int column)
+    {
+        Ui.Call(grid, "OnColumnHeaderMouseClick", new DataGridViewCellMouseEventArgs(column, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));
+        return grid;
+    }
+
     [Fact]
     public void Size_breakdown_lists_folders_then_files_by_size_with_Retention_apart_and_totals()
     {
@@ -27,8 +33,7 @@ public class ReportTests
         using var form = Ui.Show(new SizeBreakdownForm(root), f => Ui.Get<Label>(f, "_lblTotal").Text.Length > 0);
 
         // A click on the Size header keeps the rows in this order.
-        var grid = Ui.Get<DataGridView>(form, "_grid");
-        Ui.Call(grid, "OnColumnHeaderMouseClick", new DataGridViewCellMouseEventArgs(1, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));
+        var grid = ClickHeader(Ui.Get<DataGridView>(form, "_grid"), 1);
         var rows = Rows(grid);
         Assert.Equal(new[] { "big", "small", "── Files ──", "f.txt", "── Retention ──", "Retention" }, rows.Select(r => r[0]));
         Assert.Equal(new[] { "2.9 KB", "100 B", "", "1000 B", "", "500 B" }, rows.Select(r => r[1]));
@@ -48,11 +53,12 @@ public class ReportTests
         Directory.CreateDirectory(Path.Combine(root, "bob"));
         using var form = Summary(root);
 
+        // A click on the Active header keeps the rows in this order.
         Assert.Equal(new[]
         {
             new[] { "alice", "3", "2.0 KB", "2.8 KB", "2", "2026-03-01  09:30:00" },
             new[] { "bob", "0", "0 B", "0 B", "0", "" },
-        }, Rows(Ui.Get<DataGridView>(form, "_grid")));
+        }, Rows(ClickHeader(Ui.Get<DataGridView>(form, "_grid"), 2)));
         Assert.Equal("  2 profile(s)   |   Active: 2.0 KB   |   Retention: 2.8 KB   |   Total: 4.8 KB", Ui.Get<Label>(form, "_lblTotal").Text);
     }
 
