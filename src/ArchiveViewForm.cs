@@ -1124,7 +1124,8 @@ public class ArchiveViewForm : Form
                         ?? throw new IOException("The new name is not valid in this folder.");
                     if (!File.Exists(src))
                         throw new IOException("File not found in the extracted archive.");
-                    if (File.Exists(dst))
+                    // On a case-insensitive disk a change of case alone finds the source itself.
+                    if (File.Exists(dst) && !string.Equals(src, dst, StringComparison.OrdinalIgnoreCase))
                         throw new IOException("'" + newName + "' already exists in this folder.");
                     File.Move(src, dst);
                     return true;
@@ -1136,7 +1137,8 @@ public class ArchiveViewForm : Form
                 {
                     var entry = FindEntry(archive, key);
                     if (entry is null) return false;
-                    if (FindEntry(archive, newKey) is not null)
+                    // The lookup ignores case, so a change of case alone finds the entry itself.
+                    if (FindEntry(archive, newKey) is { } existing && existing != entry)
                         throw new IOException("'" + newName + "' already exists in this folder.");
 
                     // A zip entry cannot be renamed in place. The data is copied out, the old
