@@ -1,6 +1,6 @@
 /*
  * Shows every file and folder beneath one target folder in a checkbox grid and force-deletes the
- * ticked ones as a batch. LoadItems fills the grid once at construction, and a hidden column keeps
+ * ticked ones as a batch. LoadItems fills the grid at start and per batch; a hidden column keeps
  * each row's absolute path. DeleteSelectedAsync reads the ticked paths, orders them deepest first
  * and asks for a single confirmation. It then passes each path to ForceDeleteHelper.Delete on a
  * background thread. Results come back through AppendLog, which marshals onto the UI thread to
@@ -347,8 +347,11 @@ namespace PortabilityMGT
                 }
             });
 
-            // After the await this runs back on the UI thread, so the label can be updated
-            // directly.
+            // After the await this runs back on the UI thread, so the grid and label can be updated
+            // directly. The grid is read again without the deleted items, and the buttons come back
+            // for the next batch.
+            LoadItems();
+            _btnDelete.Enabled = _btnSelectAll.Enabled = _btnDeselectAll.Enabled = true;
             _lblStatus.Text = $"  Done — {paths.Count} item(s) processed. Review the log below.";
         }
 
