@@ -81,6 +81,9 @@ public class PathPickerForm : Form
         EventHandler themeHandler = (_, _) => ApplyTheme();
         ThemeManager.ThemeChanged += themeHandler;
         FormClosed += (_, _) => ThemeManager.ThemeChanged -= themeHandler;
+        // A PictureBox does not dispose its image, and Image.FromFile keeps the file open until the
+        // image is disposed, so both images go with the form.
+        Disposed += (_, _) => { _banner?.Image?.Dispose(); _logo?.Image?.Dispose(); };
     }
 
     private void BuildUI()
