@@ -1,9 +1,9 @@
 /*
  * Runs the application as a chain of modal dialogs: the saved theme is loaded, a profile picker
  * supplies the root path and label (in the plain edition a path picker supplies the root alone),
- * then a loop alternates between the history explorer and the delete form. The history form's current root, label and profile flag are carried into the next
- * pass, so going back reopens where the technician left off. Any cancel, or a delete result other
- * than Retry, ends Main.
+ * then a loop alternates between the history explorer and the delete form. The history form's
+ * current root, label and profile flag are carried into the next pass, so going back reopens where
+ * the technician left off. Any cancel, or a delete result other than Retry, ends Main.
  */
 using System;
 using System.Windows.Forms;
