@@ -681,11 +681,11 @@ namespace PortabilityMGT
 
             PopulateList(entries);
 
-            // fc counts folder entries and fi2 the rest. For example, 3 folders and 5 files show
-            // as "3 folder(s) · 5 file(s)" followed by the path.
-            int fc = entries.Count(e => e.IsFolder);
-            int fi2 = entries.Count - fc;
-            _statusLabel.Text = $"  {fc} folder(s)   ·   {fi2} file(s)   —   {_currentPath}";
+            // folderCount counts folder entries and fileCount the rest. For example, 3 folders and
+            // 5 files show as "3 folder(s) · 5 file(s)" followed by the path.
+            int folderCount = entries.Count(e => e.IsFolder);
+            int fileCount = entries.Count - folderCount;
+            _statusLabel.Text = $"  {folderCount} folder(s)   ·   {fileCount} file(s)   —   {_currentPath}";
             // Trailing separators are trimmed so that a path ending in a separator still yields
             // its last folder name for the title.
             string folderName = Path.GetFileName(_currentPath.TrimEnd('\\', '/'));
