@@ -681,9 +681,9 @@ public class ArchiveViewForm : Form
 
         // The counts cover listed keys only. Intermediate tree levels that were never listed as
         // keys are not included.
-        int ukeys = _regData.Count;
-        int uvals = _regData.Values.Sum(v => v.Count);
-        _lblSummary.Text = $"  {ukeys} key(s)  ·  {uvals} value(s)   — click a key to view its values";
+        int keyCount = _regData.Count;
+        int valueCount = _regData.Values.Sum(v => v.Count);
+        _lblSummary.Text = $"  {keyCount} key(s)  ·  {valueCount} value(s)   — click a key to view its values";
     }
 
     private void OnRegKeySelected(object? sender, TreeViewEventArgs e)
