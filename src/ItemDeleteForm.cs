@@ -275,12 +275,12 @@ namespace PortabilityMGT
 
         private void RecolourRows()
         {
-            foreach (DataGridViewRow DgvRow in _grid.Rows)
+            foreach (DataGridViewRow row in _grid.Rows)
             {
                 // Folders are recognised by the Type text, so this string must stay identical to
                 // the one LoadItems writes.
-                bool isFolder = DgvRow.Cells["Type"].Value?.ToString() == "Folder";
-                DgvRow.DefaultCellStyle.BackColor = isFolder ? ThemeManager.FolderRowBack : ThemeManager.RowBack;
+                bool isFolder = row.Cells["Type"].Value?.ToString() == "Folder";
+                row.DefaultCellStyle.BackColor = isFolder ? ThemeManager.FolderRowBack : ThemeManager.RowBack;
             }
         }
         /// <summary>Tick or untick all checkboxes.</summary>
